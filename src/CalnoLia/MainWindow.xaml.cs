@@ -1,5 +1,6 @@
 using Newtonsoft.Json.Linq;
 using System;
+using System.Configuration;
 using System.IO;
 using System.IO.Compression;
 using System.Net.Http;
@@ -75,7 +76,7 @@ namespace CalnoLia
             {
                 try
                 {
-                    var response = await client.GetStringAsync("https://update-server.example/data");
+                    var response = await client.GetStringAsync(ConfigurationManager.AppSettings["UpdateServerUrl"]);
                     JObject json = JObject.Parse(response);
                     if (int.TryParse(json["Version"]?.ToString(), out int version))
                     {
