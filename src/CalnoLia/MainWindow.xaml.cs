@@ -198,6 +198,11 @@ namespace CalnoLia
                     // Hide progress bar once download is done
                     DownloadProgressBar.Visibility = Visibility.Hidden;
 
+                    // Extract to a scratch folder first, so that a bad archive fails before the installed files are deleted
+                    string scratchDirectory = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+                    ExtractZipToDirectory(tempFilePath, scratchDirectory);
+                    Directory.Delete(scratchDirectory, true);
+
                     // Delete all files in the target directory
                     DeleteFilesInDirectory(Path.Combine(targetDirectory, "Apps", "XanderAI"));
 
