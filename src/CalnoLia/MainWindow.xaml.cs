@@ -148,12 +148,12 @@ namespace CalnoLia
             File.WriteAllText(configFilePath, jsonObj.ToString()); // Save back to the config file
         }
 
-        private async Task DownloadAndUpdate(string downloadUrl, string targetDirectory, int newVersion)
+        private async Task<bool> DownloadAndUpdate(string downloadUrl, string targetDirectory, int newVersion)
         {
             // Terminate VoiceAttack before updating
             if (!TerminateVoiceAttackProcess())
             {
-                return; // If failed to terminate, don't proceed with the update
+                return false; // If failed to terminate, don't proceed with the update
             }
 
             using (HttpClient client = new HttpClient())
@@ -163,7 +163,7 @@ namespace CalnoLia
                 if (!response.IsSuccessStatusCode)
                 {
                     MessageBox.Show("Failed to download update.", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
-                    return;
+                    return false;
                 }
 
                 // Show progress bar while downloading
@@ -214,12 +214,21 @@ namespace CalnoLia
                     UpdateVersionInConfig(configFilePath, newVersion);
                 }
             }
+            return true;
         }
 
 
         private async void CheckForUpdate_Click(object sender, RoutedEventArgs e)
         {
-            var currentVersion = ReadVersionFromConfig(DirectoryTextBox.Text);
+            int? currentVersion;
+            try
+            {
+                currentVersion = ReadVersionFromConfig(DirectoryTextBox.Text);
+            }
+            catch
+            {
+                currentVersion = null;
+            }
             if (currentVersion == null)
             {
                 MessageBox.Show("Unable to read current version.", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
@@ -251,7 +260,19 @@ namespace CalnoLia
                     }
 
                     MessageBox.Show("Downloading and installing update. Please wait...", "Updating", MessageBoxButton.OK, MessageBoxImage.Information);
-                    await DownloadAndUpdate(downloadUrl, DirectoryTextBox.Text, serverVersion.Value);
+                    try
+                    {
+                        if (!await DownloadAndUpdate(downloadUrl, DirectoryTextBox.Text, serverVersion.Value))
+                        {
+                            return;
+                        }
+                    }
+                    catch
+                    {
+                        DownloadProgressBar.Visibility = Visibility.Hidden;
+                        MessageBox.Show("Failed to install update.", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+                        return;
+                    }
                     MessageBox.Show("Update installed successfully!", "Success", MessageBoxButton.OK, MessageBoxImage.Information);
                 }
             }
