@@ -105,7 +105,7 @@ namespace CalnoLia
                 }
                 catch
                 {
-                    MessageBox.Show("Failed to close VoiceAttack. Please close it manually and try again.", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+                    MessageBox.Show("Failed to close VoiceAttack. Please close it manually and try again.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     return false;
                 }
             }
@@ -162,7 +162,7 @@ namespace CalnoLia
                 var response = await client.GetAsync(downloadUrl, HttpCompletionOption.ResponseHeadersRead);
                 if (!response.IsSuccessStatusCode)
                 {
-                    MessageBox.Show("Failed to download update.", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+                    MessageBox.Show("Failed to download update.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     return false;
                 }
 
@@ -231,14 +231,14 @@ namespace CalnoLia
             }
             if (currentVersion == null)
             {
-                MessageBox.Show("Unable to read current version.", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+                MessageBox.Show("Unable to read current version.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
 
             var (serverVersion, downloadUrl) = await FetchLatestVersionFromServer();
             if (serverVersion == null)
             {
-                MessageBox.Show("Unable to fetch update information.", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+                MessageBox.Show("Unable to fetch update information.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
 
@@ -270,7 +270,7 @@ namespace CalnoLia
                     catch
                     {
                         DownloadProgressBar.Visibility = Visibility.Hidden;
-                        MessageBox.Show("Failed to install update.", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+                        MessageBox.Show("Failed to install update.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                         return;
                     }
                     MessageBox.Show("Update installed successfully!", "Success", MessageBoxButton.OK, MessageBoxImage.Information);
